@@ -25,7 +25,7 @@ namespace PelleTo
         {
             _token = token;
             _code = code;
-            _localFolder = localFolder + "\\";
+            _localFolder = localFolder + Path.DirectorySeparatorChar;
         }
         public string status { get; set; }
         public string complete { get; set; }
@@ -118,7 +118,7 @@ namespace PelleTo
             oAuth Oa = new oAuth(this._code, this._token);
             Oa.detailType = "complete";
             Oa.state = "unread";
-            Articles a = Oa.Operation("https://getpocket.com/v3/get", Oa);
+            Articles a = Oa.Operation(oAuth.server + "/v3/get", Oa);
 
             var results = JsonConvert.DeserializeObject<Dictionary<string, object>>(a._list);
             _articles = new List<Article>();
@@ -145,7 +145,7 @@ namespace PelleTo
                 Oa.actions.Add(a);
             }
 
-            oAuth init = Oa.Archive("https://getpocket.com/v3/send", Oa);
+            oAuth init = Oa.Archive(oAuth.server + "/v3/send", Oa);
             if (init.status == "0")
             {
                 Console.WriteLine("Something went wrongr while marking items as readed.");
@@ -263,7 +263,7 @@ namespace PelleTo
                     try
                     {
                         counter++;
-                        myWebClient.DownloadFile(urlCorrect, dir.FullName + @"\" + counter + "." + ext);
+                        myWebClient.DownloadFile(urlCorrect, Path.Combine(dir.FullName, counter + "." + ext));
                     }
                     catch (Exception)
                     {

@@ -52,7 +52,7 @@ namespace PelleTo
             //Delete items readed on Pocket
             foreach (Article art in articles.listToArchive)
             {
-                Directory.Delete(dir.FullName + @"\" + art.item_id, true);
+                Directory.Delete(Path.Combine(dir.FullName, art.item_id), true);
             }
 
             
@@ -113,7 +113,7 @@ namespace PelleTo
         /// <returns>Autorizatio object</returns>
         public static oAuth Authenticate(DirectoryInfo dir)
         {
-            FileInfo wpFile = new FileInfo(dir.FullName + @"\auth.conf");
+            FileInfo wpFile = new FileInfo(Path.Combine(dir.FullName, "auth.conf"));
             oAuth oa;
             if (wpFile.Exists)
             {

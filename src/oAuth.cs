@@ -20,6 +20,10 @@ namespace PelleTo
         {
             get { return "YOUR_CONSUMER_KEY"; }
         }
+        public static string server
+        {
+            get { return Environment.GetEnvironmentVariable("POCKET_SERVER") ?? "https://getpocket.com"; }
+        }
         public string redirect_uri { get; set; }
         public string state { get; set; }
         public string code
@@ -70,19 +74,20 @@ namespace PelleTo
             oAuth oa = new oAuth(false);
             oa.redirect_uri = redirectURLOnGetPocket;
 
-            oa = Petition("https://getpocket.com/v3/oauth/request", oa);
+            oa = Petition(server + "/v3/oauth/request", oa);
             this._code = oa.code;
 
-            string uri = string.Format("https://getpocket.com/auth/authorize?request_token={0}&redirect_uri={1}", _code, redirectURLOnWinPocket);
+            string uri = string.Format("{0}/auth/authorize?request_token={1}&redirect_uri={2}", server, _code, redirectURLOnWinPocket);
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.FileName = uri;
             startInfo.CreateNoWindow = false;
+            startInfo.UseShellExecute = true;
             Process p = new Process();
             p.StartInfo = startInfo;
             p.Start();
             System.Threading.Thread.Sleep(10000);
 
-            oa = Petition("https://getpocket.com/v3/oauth/authorize", oa);
+            oa = Petition(server + "/v3/oauth/authorize", oa);
 
             this._access_token = oa.access_token;
         }
