@@ -189,6 +189,10 @@ namespace PelleTo
                 }
                 catch (Exception)
                 {
+                    if (Directory.Exists(_localFolder + art.item_id))
+                    {
+                        Directory.Delete(_localFolder + art.item_id, true);
+                    }
                     Console.WriteLine("Error downloading file: {0}", art.given_title);
                     continue;
                 }
@@ -236,14 +240,14 @@ namespace PelleTo
                     }
                     else if (att.Value.IndexOf("/") == 0)
                     {
-                        urlCorrect = new Uri(url.Scheme + "://" + url.Host + att.Value);
+                        urlCorrect = new Uri(url.Scheme + "://" + url.Authority + att.Value);
                     }
                     else
                     {
                         urlCorrect = new Uri(url.AbsoluteUri.Remove(url.AbsoluteUri.LastIndexOf("/"), url.AbsoluteUri.Length - url.AbsoluteUri.LastIndexOf("/")) + "/" + att.Value);
                     }
 
-                    WebClient myWebClient = new WebClient();
+                    using WebClient myWebClient = new WebClient();
                     string ext = "";
                     char[] del = { '.' };
                     string[] st = urlCorrect.ToString().Split(del);
@@ -267,6 +271,8 @@ namespace PelleTo
                     }
                     catch (Exception)
                     {
+                        att.Value = urlCorrect.AbsoluteUri;
+                        continue;
                     }
                     att.Value = "./" + dir.Name + @"/" + counter + "." + ext;
                 }

@@ -85,7 +85,8 @@ namespace PelleTo
             Process p = new Process();
             p.StartInfo = startInfo;
             p.Start();
-            System.Threading.Thread.Sleep(10000);
+            Console.WriteLine("Press Enter once you have authorized PelleTo in your browser.");
+            Console.ReadLine();
 
             oa = Petition(server + "/v3/oauth/authorize", oa);
 
@@ -111,7 +112,7 @@ namespace PelleTo
             }
 
             var result = string.Empty;
-            var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+            using var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
             Stream responseStream = httpResponse.GetResponseStream();
             var streamReader = new StreamReader(responseStream);
 
@@ -163,9 +164,9 @@ namespace PelleTo
             }
 
             var result = string.Empty;
-            var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+            using var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
             Stream responseStream = httpResponse.GetResponseStream();
-            var streamReader = new StreamReader(responseStream);
+            using var streamReader = new StreamReader(responseStream);
 
             result = streamReader.ReadToEnd();
             Articles articulos = JsonConvert.DeserializeObject<Articles>(result);

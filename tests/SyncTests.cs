@@ -32,14 +32,41 @@ namespace PelleTo.Tests
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
             Server = "http://127.0.0.1:" + port;
-            _stub = Process.Start(Runner.Info("PocketStub.dll", First, null, port.ToString(), Path.Combine(Runner.Stubs, "sample")));
+            // The sample and one more article, whose page links a stylesheet and then an image at an address that can't be read.
+            string sample = Copy(Path.Combine(Runner.Stubs, "sample"));
+            JArray items = JArray.Parse(File.ReadAllText(Path.Combine(sample, "items.json")));
+            items.Add(new JObject(new JProperty("item_id", "1004"), new JProperty("given_url", "pages/broken.html"), new JProperty("given_title", "Broken"), new JProperty("status", "0")));
+            File.WriteAllText(Path.Combine(sample, "items.json"), items.ToString());
+            File.WriteAllText(Path.Combine(sample, "pages", "broken.html"), "<html><head><link rel=\"stylesheet\" type=\"text/css\" href=\"style.css\"></head><body><img src=\"http://\"></body></html>");
+            _stub = Process.Start(Runner.Info("PocketStub.dll", First, null, port.ToString(), sample));
             _stub.OutputDataReceived += (s, e) => { lock (Requests) { Requests.Add(e.Data); } };
             _stub.BeginOutputReadLine();
             while (!Requests.Any(r => r != null && r.StartsWith("Listening")))
             {
                 Thread.Sleep(100);
             }
-            Runner.Run(First, Server, First);
+            // The browser only notes the authorize page; the reader opens it when the program asks, however late.
+            string browser = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(browser, "xdg-open"), "#!/bin/sh\necho \"$1\" > \"$0.part\"\nmv \"$0.part\" \"$0.url\"\n");
+            File.SetUnixFileMode(Path.Combine(browser, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            ProcessStartInfo info = Runner.Info("PelleTo.dll", First, Server, First);
+            info.Environment["PATH"] = browser + Path.PathSeparator + info.Environment["PATH"];
+            info.RedirectStandardInput = true;
+            using (Process first = Process.Start(info))
+            {
+                string line;
+                while ((line = first.StandardOutput.ReadLine()) != null && !line.StartsWith("Press Enter"))
+                {
+                }
+                while (!File.Exists(Path.Combine(browser, "xdg-open.url")))
+                {
+                    Thread.Sleep(100);
+                }
+                _http.GetStringAsync(File.ReadAllText(Path.Combine(browser, "xdg-open.url")).Trim()).Wait();
+                first.StandardInput.WriteLine();
+                first.StandardOutput.ReadToEnd();
+                first.WaitForExit();
+            }
         }
 
         public string Token
@@ -47,12 +74,12 @@ namespace PelleTo.Tests
             get { return (string)JObject.Parse(File.ReadAllText(Path.Combine(First, "auth.conf")))["access_token"]; }
         }
 
-        public string Copy()
+        public static string Copy(string from)
         {
             string folder = Directory.CreateTempSubdirectory().FullName;
-            foreach (string file in Directory.GetFiles(First, "*", SearchOption.AllDirectories))
+            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
             {
-                string target = Path.Combine(folder, Path.GetRelativePath(First, file));
+                string target = Path.Combine(folder, Path.GetRelativePath(from, file));
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
@@ -93,7 +120,7 @@ namespace PelleTo.Tests
         public void FirstRunKeepsIssuedTokenAndLaterRunsReuseIt()
         {
             Assert.NotEmpty(_pocket.Unread());
-            string folder = _pocket.Copy();
+            string folder = PocketFixture.Copy(_pocket.First);
             Assert.Contains("Process completed.", Runner.Run(folder, _pocket.Server, folder));
             lock (_pocket.Requests)
             {
@@ -118,15 +145,17 @@ namespace PelleTo.Tests
                 }
                 Assert.Contains("href=\"about.html\"", html);
             }
+            Assert.False(Directory.Exists(Path.Combine(_pocket.First, "1004")));
         }
 
         [Fact]
         public void DeletedPageIsArchivedAndItsFolderDeleted()
         {
-            string folder = _pocket.Copy();
+            string folder = PocketFixture.Copy(_pocket.First);
             File.Delete(Path.Combine(folder, "Reading offline.html"));
             Runner.Run(folder, _pocket.Server, folder);
             Assert.DoesNotContain("1001", _pocket.Unread());
+            Assert.Contains("1004", _pocket.Unread());
             Assert.False(Directory.Exists(Path.Combine(folder, "1001")));
             Assert.True(File.Exists(Path.Combine(folder, "Tabs  spaces.html")));
             Assert.True(Directory.Exists(Path.Combine(folder, "1002")));
@@ -136,7 +165,7 @@ namespace PelleTo.Tests
         public void ArticleArchivedElsewhereIsDeletedLocally()
         {
             _pocket.Archive("1003");
-            string folder = _pocket.Copy();
+            string folder = PocketFixture.Copy(_pocket.First);
             Runner.Run(folder, _pocket.Server, folder);
             Assert.False(File.Exists(Path.Combine(folder, "Baking bread.html")));
             Assert.False(Directory.Exists(Path.Combine(folder, "1003")));
