@@ -203,9 +203,7 @@ namespace PelleTo
         {
             char[] invalidChars = Path.GetInvalidFileNameChars();
 
-            string str = new string(fileName.Where(m => !invalidChars.Contains(m)).ToArray());
-
-            return str;
+            return new string(fileName.Where(m => !invalidChars.Contains(m)).ToArray());
         }
         /// <summary>
         /// Search HREF elements, download the attachments, repreparing elements
@@ -261,7 +259,7 @@ namespace PelleTo
                     {
                         if (ext.Contains(a))
                         {
-                            ext = ext.ToString().Split(a)[0];
+                            ext = ext.Split(a)[0];
                         }
                     }
                     try

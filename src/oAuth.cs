@@ -114,16 +114,12 @@ namespace PelleTo
             var result = string.Empty;
             using var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
             Stream responseStream = httpResponse.GetResponseStream();
-            var streamReader = new StreamReader(responseStream);
-
-            using (var reader = streamReader)
+            using (var reader = new StreamReader(responseStream))
             {
                 result = reader.ReadToEnd();
             }
 
-            oAuth oobj = JsonConvert.DeserializeObject<oAuth>(ParseResponse(result));
-
-            return oobj;
+            return JsonConvert.DeserializeObject<oAuth>(ParseResponse(result));
 
         }
         /// <summary>
@@ -133,16 +129,12 @@ namespace PelleTo
         /// </summary>
         private string ParseResponse(string response)
         {
-            string responseParsed = string.Empty;
-
             if (response.Contains("&"))
             {
                 response = response.Split('&')[0];
             }
 
-            responseParsed = @"{'" + response.Replace("=", @"':'") + @"'}";
-
-            return responseParsed;
+            return @"{'" + response.Replace("=", @"':'") + @"'}";
         }
 
         /// <summary>
@@ -163,14 +155,11 @@ namespace PelleTo
                 streamWriter.Write(serialized);
             }
 
-            var result = string.Empty;
             using var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
             Stream responseStream = httpResponse.GetResponseStream();
             using var streamReader = new StreamReader(responseStream);
 
-            result = streamReader.ReadToEnd();
-            Articles articulos = JsonConvert.DeserializeObject<Articles>(result);
-            return articulos;
+            return JsonConvert.DeserializeObject<Articles>(streamReader.ReadToEnd());
 
         }
 
@@ -196,9 +185,7 @@ namespace PelleTo
                 WebClient webClient = new WebClient();
                 serialized = webClient.DownloadString(url);
             }
-            oAuth oobj = JsonConvert.DeserializeObject<oAuth>(serialized);
-
-            return oobj;
+            return JsonConvert.DeserializeObject<oAuth>(serialized);
 
         }
     }
