@@ -145,8 +145,8 @@ namespace PelleTo
                 Oa.actions.Add(a);
             }
 
-            oAuth init = Oa.Archive(oAuth.server + "/v3/send", Oa);
-            if (init.status == "0")
+            oAuth response = Oa.Archive(oAuth.server + "/v3/send", Oa);
+            if (response.status == "0")
             {
                 Console.WriteLine("Something went wrongr while marking items as readed.");
             }
@@ -248,14 +248,14 @@ namespace PelleTo
                     using WebClient myWebClient = new WebClient();
                     string ext = "";
                     char[] del = { '.' };
-                    string[] st = urlCorrect.ToString().Split(del);
-                    foreach (var t in st)
+                    string[] parts = urlCorrect.ToString().Split(del);
+                    foreach (var t in parts)
                     {
                         ext = t;
                     }
 
-                    char[] aa = { '&', '#', '?' };
-                    foreach (var a in aa)
+                    char[] separators = { '&', '#', '?' };
+                    foreach (var a in separators)
                     {
                         if (ext.Contains(a))
                         {
